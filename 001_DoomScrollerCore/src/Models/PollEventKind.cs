@@ -1,0 +1,13 @@
+namespace DoomScroller.Core.Models;
+
+public enum PollEventKind
+{
+    /// <summary>
+    /// default(PollEventKind) is New, since New holds the value zero.
+    /// </summary>
+    New,
+    Unchanged,
+    Error,
+    RateLimited,
+    Info
+}

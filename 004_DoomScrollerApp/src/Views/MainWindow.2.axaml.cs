@@ -1,0 +1,109 @@
+using System;
+using System.Net.Http;
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Controls.Primitives;
+using Avalonia.Data;
+using Avalonia.Input;
+using Avalonia.Layout;
+using Avalonia.Markup.Xaml;
+using Avalonia.Media;
+using Avalonia.Media.Imaging;
+using Avalonia.Media.Transformation;
+using Avalonia.Threading;
+using CommunityToolkit.Mvvm.ComponentModel;
+using CommunityToolkit.Mvvm.Input;
+using DoomScroller.Core.Configuration;
+using DoomScroller.App.ViewModels;
+using DoomScroller.App.Views;
+using DoomScroller.Core.Abstractions;
+using DoomScroller.Platforms.Rss;
+using DoomScroller.Platforms.YouTube;
+using Microsoft.Extensions.DependencyInjection;
+using DoomScroller.Core.Feed;
+using DoomScroller.Core.Models;
+using DoomScroller.Core.Abstractions.Pagination;
+using Avalonia.Styling;
+using Avalonia.Animation;
+using Avalonia.Animation.Easings;
+using DoomScroller.Core.Abstractions.Resilience;
+using System.Security.Cryptography;
+using System.Collections.Concurrent;
+using DoomScroller.Core.Logging;
+using Avalonia.Input.Raw;
+using DoomScroller.Core.Services.UserContentScript;
+
+namespace DoomScroller.App.Views;
+
+public partial class MainWindow : Window
+{
+    public MainWindow()
+    {
+        InitializeComponent();
+    }
+
+    private class MainWindowXamlBuilders
+    {
+        public static object BuildStackPanel(IServiceProvider serviceProvider)
+        {
+            var panel = new StackPanel();
+            // Template priority lets a locally set Spacing still override this default.
+            panel.SetValue(StackPanel.SpacingProperty, 4d, BindingPriority.Template);
+            return panel;
+        }
+
+        public static object BuildNavButton(IServiceProvider serviceProvider)
+        {
+            var button = new Button();
+            button.Classes.Add("nav");
+            button.BindClass("active", new Binding("IsActive"), null);
+            // The button's own DataContext is the nav entry, so the command is looked up on the
+            // enclosing window's DataContext. Without the ancestor lookup, NavigateCommand would
+            // resolve against the entry and clicks would do nothing.
+            button.Bind(Button.CommandProperty, new Binding("DataContext.NavigateCommand")
+            {
+                RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor)
+                {
+                    AncestorType = typeof(Window)
+                }
+            });
+            // An empty binding passes the entry itself as the parameter, which tells the command
+            // which section to open.
+            button.Bind(Button.CommandParameterProperty, new Binding());
+
+            var grid = new Grid
+            {
+                ColumnDefinitions = new ColumnDefinitions("Auto,*,Auto")
+            };
+            button.Content = grid;
+
+            var icon = new PathIcon();
+            grid.Children.Add(icon);
+            icon.Bind(PathIcon.DataProperty, new Binding("Icon"));
+
+            var title = new TextBlock();
+            grid.Children.Add(title);
+            Grid.SetColumn(title, 1);
+            title.Bind(TextBlock.TextProperty, new Binding("Title"));
+            title.VerticalAlignment = VerticalAlignment.Center;
+            title.Margin = new Thickness(11, 0, 0, 0);
+            // Trimming only takes effect because the star column limits the title's width; an Auto
+            // column would let long titles push the badge out.
+            title.TextTrimming = TextTrimming.CharacterEllipsis;
+
+            var badge = new Border();
+            grid.Children.Add(badge);
+            Grid.SetColumn(badge, 2);
+            badge.Classes.Add("chip");
+            // The chip is removed from layout when HasBadge is false, so the title may use its
+            // space.
+            badge.Bind(Visual.IsVisibleProperty, new Binding("HasBadge"));
+
+            var badgeText = new TextBlock();
+            badge.Child = badgeText;
+            badgeText.Bind(TextBlock.TextProperty, new Binding("BadgeText"));
+
+            return button;
+        }
+    }
+}
