@@ -1,4 +1,5 @@
 using System.Net;
+using DoomScroller.Core.Ingest;
 using DoomScroller.Core.Models;
 using DoomScroller.Core.Services;
 using DoomScroller.Core.Storage;
@@ -92,7 +93,7 @@ public sealed class FeedPoller
             if (response.StatusCode == HttpStatusCode.NotModified)
             {
                 store.SavePollNotModified(channel.ChannelId, DateTimeOffset.UtcNow);
-                log?.Add("YT", channel.Title, PollEventKind.NotModified, "304 not modified");
+                log?.Add("YT", channel.Title, PollEventKind.Unchanged, "304 not modified");
                 return new ChannelPollResult(PollOutcome.NotModified, 0);
             }
             if (!response.IsSuccessStatusCode)
@@ -117,9 +118,9 @@ public sealed class FeedPoller
                 response.Headers.ETag?.ToString(),
                 response.Content.Headers.LastModified?.ToString("R"),
                 DateTimeOffset.UtcNow);
-            // A successful read with no new videos is logged as NotModified but still counted as
+            // A successful read with no new videos is logged as Unchanged but still counted as
             // Updated.
-            log?.Add("YT", channel.Title, inserted > 0 ? PollEventKind.Updated : PollEventKind.NotModified,
+            log?.Add("YT", channel.Title, inserted > 0 ? PollEventKind.New : PollEventKind.Unchanged,
                 inserted > 0 ? $"{inserted} new video{(inserted == 1 ? "" : "s")} (of {entries.Count} in feed)" : "feed read, nothing new");
             return new ChannelPollResult(PollOutcome.Updated, inserted);
         }

@@ -123,7 +123,7 @@ public sealed class YouTubeApiService
     public async Task<(int newlyDead, int revived, int newlyDormant)> AuditChannelsAsync(
         CancellationToken ct = default)
     {
-        var channels = _store.GetChannels(subscribedOnly: true);
+        var channels = _store.GetChannels(activeOnly: true);
         var existing = new HashSet<string>(StringComparer.Ordinal);
         // An empty subscription list makes no calls and leaves existing empty, so no channel is
         // newly flagged.
@@ -164,7 +164,7 @@ public sealed class YouTubeApiService
     /// </summary>
     public async Task<(int @checked, int woken)> RescanDormantAsync(CancellationToken ct = default)
     {
-        var channels = _store.GetChannels(subscribedOnly: true);
+        var channels = _store.GetChannels(activeOnly: true);
         // Dead channels are skipped here; only the audit can revive them.
         var dormant = channels.Where(c => c.Dormant && !c.Dead).ToList();
         var cutoff = DateTimeOffset.UtcNow - DormancyAge;

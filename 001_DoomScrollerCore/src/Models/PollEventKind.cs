@@ -9,5 +9,12 @@ public enum PollEventKind
     Unchanged,
     Error,
     RateLimited,
-    Info
+    Info,
+    Recovered,
+    Skipped,
+    Fetch,
+    Fallback,
+    Merged,
+    Unreachable,
+    Cycle
 }

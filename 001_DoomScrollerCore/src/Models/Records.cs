@@ -25,7 +25,7 @@ public sealed record PostQuery
     /// <summary>
     /// Defaults give the first page of 50 posts.
     /// </summary>
-    public int Page { get; init; } = 1;
+    public int Page { get; init; } = 0;
 
     public int PageSize { get; init; } = 50;
 }

@@ -576,7 +576,7 @@ public sealed class ContentStore : IDisposable
     /// Dates are parsed from the Iso text. A stored value that doesn't parse throws here.
     /// </summary>
     private static Video ReadVideo(SqliteDataReader r) => new(
-        Id: r.GetString(0), ChannelId: r.GetString(1), Title: r.GetString(2),
+        VideoId: r.GetString(0), ChannelId: r.GetString(1), Title: r.GetString(2),
         PublishedAt: DateTimeOffset.Parse(r.GetString(3)),
         Description: r.IsDBNull(4) ? null : r.GetString(4),
         Views: r.IsDBNull(5) ? null : r.GetInt64(5),
@@ -909,7 +909,7 @@ public sealed class ContentStore : IDisposable
     }
 
     private static Post ReadPost(SqliteDataReader r) => new(
-        Id: r.GetString(0), SourceId: r.GetString(1), Title: r.GetString(2), Link: r.GetString(3),
+        ItemId: r.GetString(0), SourceId: r.GetString(1), Title: r.GetString(2), Link: r.GetString(3),
         CommentsUrl: r.IsDBNull(4) ? null : r.GetString(4),
         PublishedAt: DateTimeOffset.Parse(r.GetString(5)),
         Summary: r.IsDBNull(6) ? null : r.GetString(6),
@@ -1099,7 +1099,7 @@ public sealed class ContentStore : IDisposable
     // ---------------------------------------------------------------- query helpers
 
     private static Channel ReadChannel(SqliteDataReader r) => new(
-        Id: r.GetString(0), Title: r.GetString(1), Url: r.IsDBNull(2) ? null : r.GetString(2),
+        ChannelId: r.GetString(0), Title: r.GetString(1), Url: r.IsDBNull(2) ? null : r.GetString(2),
         Active: r.GetInt64(3) != 0,
         Etag: r.IsDBNull(4) ? null : r.GetString(4),
         LastModified: r.IsDBNull(5) ? null : r.GetString(5),
@@ -1114,7 +1114,7 @@ public sealed class ContentStore : IDisposable
     /// Columns are read by position, following the SELECT list in GetSources.
     /// </summary>
     private static Source ReadSource(SqliteDataReader r) => new(
-        Id: r.GetString(0), Section: r.GetString(1), Title: r.GetString(2), FeedUrl: r.GetString(3),
+        SourceId: r.GetString(0), Section: r.GetString(1), Title: r.GetString(2), FeedUrl: r.GetString(3),
         Homepage: r.IsDBNull(4) ? null : r.GetString(4),
         Active: r.GetInt64(5) != 0,
         Etag: r.IsDBNull(6) ? null : r.GetString(6),

@@ -6,7 +6,6 @@ using System.Text.Json;
 using Avalonia;
 using Avalonia.Media;
 using Avalonia.Styling;
-using DoomScroller.Core.Config;
 
 namespace DoomScroller.App.Services;
 

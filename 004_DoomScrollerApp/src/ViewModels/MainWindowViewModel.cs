@@ -413,7 +413,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
             }
 
             SummonStatus = $"following {title} — fetching…";
-            var channel = _store.GetChannels(onlyActive: true).FirstOrDefault(c => c.ChannelId == id);
+            var channel = _store.GetChannels(activeOnly: true).FirstOrDefault(c => c.ChannelId == id);
             if (channel is not null)
             {
                 await _videoPoller.PollChannelAsync(channel);
@@ -878,7 +878,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
             if (pollVideos && _api.IsConfigured)
             {
                 // Channels that errored in the sweep retry over the API, capped per cycle.
-                var errored = _store.GetChannels(onlyActive: true)
+                var errored = _store.GetChannels(activeOnly: true)
                     .Where(c => c.ErrorCount > 0 && !c.Dead && !c.Dormant).Take(700).ToList();
                 if (errored.Count > 0)
                 {

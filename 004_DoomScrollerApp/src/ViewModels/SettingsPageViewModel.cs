@@ -293,7 +293,7 @@ public sealed partial class SettingsPageViewModel : ViewModelBase
         // Channels with no stored video have no entry and get a null last upload. They sort first
         // within their tier, as MinValue.
         var lastUploads = _store.LatestVideoDatesByChannel();
-        var rows = _store.GetChannels(includeInactive: true)
+        var rows = _store.GetChannels(activeOnly: false)
             .Where(c => c.Dead || c.Dormant)
             .Select(c => new GraveyardEntryViewModel(
                 c.Title, c.Dead, lastUploads.TryGetValue(c.ChannelId, out var d) ? d : null))

@@ -1,0 +1,9 @@
+namespace DoomScroller.Core.Ingest;
+
+/// <summary>How polling one feed ended.</summary>
+public enum PollOutcome
+{
+    Updated,
+    NotModified,
+    Error
+}
