@@ -3,15 +3,6 @@ using System.Linq;
 namespace DoomScroller.App.Services;
 
 /// <summary>
-/// One flattened entry of the quip collection. Chapter and Verse are 1-based positions taken from
-/// where the text sits in SkullQuips.Scroll, not stored numbers, so they stay correct only while
-/// that table keeps its order. ChapterTitle is copied onto every quip of the chapter, so a caller
-/// can show a heading without a second lookup. Because this is a record, equality compares all four
-/// values. Two identical texts at different verses are therefore different quips.
-/// </summary>
-public record Quip(string Text, int Chapter, int Verse, string ChapterTitle);
-
-/// <summary>
 /// Holds the mascot's quips grouped into titled chapters, and exposes them once as a flat, numbered
 /// list. All numbering comes from position. Inserting, removing or reordering anything in Scroll
 /// renumbers every quip after that point, and shifts the chapter number of every later chapter.

@@ -116,7 +116,7 @@ public sealed partial class RelicsPageViewModel : ViewModelBase
     /// <summary>
     /// Empty or whitespace-only search text matches everything, and null fields never match.
     /// </summary>
-    private static bool Matches(string text, params string?[] fields) =>
+    internal static bool Matches(string text, params string?[] fields) =>
         text.Length == 0 || fields.Any(f => f?.Contains(text, StringComparison.OrdinalIgnoreCase) == true);
 
     [RelayCommand]

@@ -13,36 +13,23 @@ using Avalonia.Media.Transformation;
 using Avalonia.Threading;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using DoomScroller.Core.Configuration;
 using DoomScroller.App.ViewModels;
 using DoomScroller.App.Views;
-using DoomScroller.Core.Abstractions;
 using DoomScroller.Platforms.Rss;
 using DoomScroller.Platforms.YouTube;
-using Microsoft.Extensions.DependencyInjection;
-using DoomScroller.Core.Feed;
 using DoomScroller.Core.Models;
-using DoomScroller.Core.Abstractions.Pagination;
 using Avalonia.Styling;
 using Avalonia.Animation;
 using Avalonia.Animation.Easings;
-using DoomScroller.Core.Abstractions.Resilience;
 using System.Security.Cryptography;
 using System.Collections.Concurrent;
-using DoomScroller.Core.Logging;
 using Avalonia.Input.Raw;
-using DoomScroller.Core.Services.UserContentScript;
 
 namespace DoomScroller.App.Views;
 
 public partial class MainWindow : Window
 {
-    public MainWindow()
-    {
-        InitializeComponent();
-    }
-
-    private class MainWindowXamlBuilders
+    private partial class MainWindowXamlBuilders
     {
         public static object BuildStackPanel(IServiceProvider serviceProvider)
         {
@@ -58,9 +45,9 @@ public partial class MainWindow : Window
             button.Classes.Add("nav");
             button.BindClass("active", new Binding("IsActive"), null);
             // The button's own DataContext is the nav entry, so the command is looked up on the
-            // enclosing window's DataContext. Without the ancestor lookup, NavigateCommand would
+            // enclosing window's DataContext. Without the ancestor lookup, ShowSectionCommand would
             // resolve against the entry and clicks would do nothing.
-            button.Bind(Button.CommandProperty, new Binding("DataContext.NavigateCommand")
+            button.Bind(Button.CommandProperty, new Binding("DataContext.ShowSectionCommand")
             {
                 RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor)
                 {

@@ -8,12 +8,6 @@ public partial class MainWindow : Window
 {
     private partial class MainWindowXamlBuilders
     {
-        // Binds against the window's view model from inside an item template.
-        private static Binding WindowBinding(string path) => new($"DataContext.{path}")
-        {
-            RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(Window) }
-        };
-
         /// <summary>
         /// The command is looked up on the window, since inside the template the DataContext is the
         /// item.
@@ -23,7 +17,7 @@ public partial class MainWindow : Window
             var button = new Button();
             button.Classes.Add("nav");
             button.BindClass("active", new Binding("IsActive"), null);
-            button.Bind(Button.CommandProperty, WindowBinding("Navigation.SelectCommand"));
+            button.Bind(Button.CommandProperty, WindowBinding("SettingsPage.SelectTopicCommand"));
             // An empty binding passes the item itself, so the window's command knows which entry
             // was clicked.
             button.Bind(Button.CommandParameterProperty, new Binding());
@@ -50,8 +44,8 @@ public partial class MainWindow : Window
             var select = new Button();
             Grid.SetColumn(select, 0);
             select.Classes.Add("nav");
-            select.BindClass("active", new Binding("IsSelected"), null);
-            select.Bind(Button.CommandProperty, WindowBinding("SelectSourceCommand"));
+            select.BindClass("active", new Binding("IsActive"), null);
+            select.Bind(Button.CommandProperty, WindowBinding("ShowSourceCommand"));
             select.Bind(Button.CommandParameterProperty, new Binding());
             grid.Children.Add(select);
 
@@ -61,15 +55,15 @@ public partial class MainWindow : Window
             select.Content = content;
 
             var name = new TextBlock { TextTrimming = TextTrimming.CharacterEllipsis };
-            name.Bind(TextBlock.TextProperty, new Binding("Name"));
+            name.Bind(TextBlock.TextProperty, new Binding("Title"));
             content.Children.Add(name);
 
             var chip = new Border();
             Grid.SetColumn(chip, 1);
             chip.Classes.Add("chip");
-            chip.Bind(Visual.IsVisibleProperty, new Binding("HasBadge"));
+            chip.Bind(Visual.IsVisibleProperty, new Binding("HasUnread"));
             var chipText = new TextBlock();
-            chipText.Bind(TextBlock.TextProperty, new Binding("BadgeText"));
+            chipText.Bind(TextBlock.TextProperty, new Binding("CountText"));
             chip.Child = chipText;
             content.Children.Add(chip);
 
@@ -79,13 +73,13 @@ public partial class MainWindow : Window
             remove.Classes.Add("rowicon");
             // The "danger" class only reflects the mark. The command toggles it and removes
             // nothing itself.
-            remove.BindClass("danger", new Binding("IsMarkedForRemoval"), null);
+            remove.BindClass("danger", new Binding("MarkedForRemoval"), null);
             ToolTip.SetTip(remove, "Mark for removal");
             // Visibility follows the window's edit mode rather than the row, so all remove buttons
             // appear together. While hidden, the Auto column takes no width and the select button
             // fills the row.
-            remove.Bind(Visual.IsVisibleProperty, WindowBinding("IsEditing"));
-            remove.Bind(Button.CommandProperty, WindowBinding("ToggleRemovalCommand"));
+            remove.Bind(Visual.IsVisibleProperty, WindowBinding("ManageSourcesMode"));
+            remove.Bind(Button.CommandProperty, WindowBinding("ToggleSourceMarkCommand"));
             remove.Bind(Button.CommandParameterProperty, new Binding());
             grid.Children.Add(remove);
 

@@ -2,6 +2,7 @@ using System;
 using System.Runtime;
 using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Controls.Templates;
 using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Media;
@@ -20,6 +21,8 @@ public partial class MainWindow : Window
     public MainWindow()
     {
         InitializeComponent();
+        UseTemplates();
+        WelcomePrompt.Text = AgentGuide.SetupPrompt();
         DataContextChanged += (_, _) => HookViewModel();
 
         double zoom = AppSettingsService.StartupZoomPercent / 100.0;
@@ -49,6 +52,36 @@ public partial class MainWindow : Window
         Activated += (_, _) => SetAwake(true);
         Deactivated += (_, _) => SetAwake(false);
     }
+
+    /// <summary>The window's templates — nav rows, their panels and the pages — come from the builders.</summary>
+    private void UseTemplates()
+    {
+        SectionList.ItemTemplate = Template<SectionNavItemViewModel>(MainWindowXamlBuilders.BuildNavButton);
+        SectionList.ItemsPanel = StackOf(MainWindowXamlBuilders.BuildStackPanel);
+        GroupList.ItemTemplate = Template<GroupNavItemViewModel>(MainWindowXamlBuilders.BuildMainLayout);
+        GroupList.ItemsPanel = StackOf(MainWindowXamlBuilders.BuildSpacedStackPanel);
+        VibeList.ItemTemplate = Template<VibeNavItemViewModel>(MainWindowXamlBuilders.BuildNavButton2);
+        VibeList.ItemsPanel = StackOf(MainWindowXamlBuilders.BuildSpacedStackPanelAlt);
+        TopicList.ItemTemplate = Template<SettingsTopicViewModel>(MainWindowXamlBuilders.BuildNavButton3);
+        TopicList.ItemsPanel = StackOf(MainWindowXamlBuilders.BuildSpacedStackPanel2);
+        SourceList.ItemTemplate = Template<SourceNavItemViewModel>(MainWindowXamlBuilders.BuildPageLayout);
+        SourceList.ItemsPanel = StackOf(MainWindowXamlBuilders.BuildSpacedStackPanel2);
+        PageHost.DataTemplates.AddRange(
+        [
+            Template<FeedPageViewModel>(MainWindowXamlBuilders.BuildFeedPage),
+            Template<PostsPageViewModel>(MainWindowXamlBuilders.BuildPostsPage),
+            Template<OverviewPageViewModel>(MainWindowXamlBuilders.BuildOverviewPage),
+            Template<PollLogPageViewModel>(MainWindowXamlBuilders.BuildPollLogPage),
+            Template<RelicsPageViewModel>(MainWindowXamlBuilders.BuildRelicsPage),
+            Template<VibesPageViewModel>(MainWindowXamlBuilders.BuildVibesPage),
+            Template<SearchPageViewModel>(_ => BuildSearchPageView()),
+            Template<SettingsPageViewModel>(_ => BuildSettingsPageView()),
+        ]);
+    }
+
+    private static FuncDataTemplate<T> Template<T>(Func<IServiceProvider, object> build) => new((_, _) => (Control)build(null!));
+
+    private static FuncTemplate<Panel?> StackOf(Func<IServiceProvider, object> build) => new(() => (Panel)build(null!));
 
     protected override void OnOpened(EventArgs e)
     {

@@ -1,4 +1,5 @@
 using System;
+using Avalonia;
 using Avalonia.Automation;
 using Avalonia.Controls;
 using Avalonia.Data;
@@ -41,9 +42,9 @@ public partial class MainWindow : Window
             var navButton = new Button();
             root.Children.Add(navButton);
             navButton.Classes.Add("nav");
-            // Adds the "active" class while IsSelected is true and removes it otherwise.
-            navButton.BindClass("active", new Binding("IsSelected"), null!);
-            navButton.Bind(Button.CommandProperty, WindowBinding("SelectGroupCommand"));
+            // Adds the "active" class while IsActive is true and removes it otherwise.
+            navButton.BindClass("active", new Binding("IsActive"), null!);
+            navButton.Bind(Button.CommandProperty, WindowBinding("ShowGroupCommand"));
             // An empty binding passes the row's own DataContext, the group item, as the command
             // parameter.
             navButton.Bind(Button.CommandParameterProperty, new Binding());
@@ -56,20 +57,20 @@ public partial class MainWindow : Window
 
             var nameText = new TextBlock();
             content.Children.Add(nameText);
-            nameText.Bind(TextBlock.TextProperty, new Binding("Name"));
+            nameText.Bind(TextBlock.TextProperty, new Binding("Title"));
             nameText.TextTrimming = TextTrimming.CharacterEllipsis;
 
             var chip = new Border();
             content.Children.Add(chip);
             Grid.SetColumn(chip, 1);
             chip.Classes.Add("chip");
-            // When HasBadge is false the chip is hidden, and the Auto column collapses to zero
+            // When HasUnwatched is false the chip is hidden, and the Auto column collapses to zero
             // width.
-            chip.Bind(Visual.IsVisibleProperty, new Binding("HasBadge"));
+            chip.Bind(Visual.IsVisibleProperty, new Binding("HasUnwatched"));
 
             var chipText = new TextBlock();
             chip.Child = chipText;
-            chipText.Bind(TextBlock.TextProperty, new Binding("BadgeText"));
+            chipText.Bind(TextBlock.TextProperty, new Binding("CountText"));
 
             var removeButton = new Button();
             root.Children.Add(removeButton);
@@ -81,8 +82,8 @@ public partial class MainWindow : Window
             AutomationProperties.SetName(removeButton, "Remove group");
             // This is one window-level flag, so it shows or hides the button on every row
             // together.
-            removeButton.Bind(Visual.IsVisibleProperty, WindowBinding("CanRemoveGroups"));
-            removeButton.Bind(Button.CommandProperty, WindowBinding("RemoveGroupCommand"));
+            removeButton.Bind(Visual.IsVisibleProperty, WindowBinding("ManageGroupsMode"));
+            removeButton.Bind(Button.CommandProperty, WindowBinding("ArmGroupRemovalCommand"));
             removeButton.Bind(Button.CommandParameterProperty, new Binding());
 
             return root;
@@ -104,8 +105,8 @@ public partial class MainWindow : Window
         {
             var button = new Button();
             button.Classes.Add("nav");
-            button.BindClass("active", new Binding("IsSelected"), null!);
-            button.Bind(Button.CommandProperty, WindowBinding("NavigateCommand"));
+            button.BindClass("active", new Binding("IsActive"), null!);
+            button.Bind(Button.CommandProperty, WindowBinding("ShowVibeCommand"));
             button.Bind(Button.CommandParameterProperty, new Binding());
 
             var content = new StackPanel

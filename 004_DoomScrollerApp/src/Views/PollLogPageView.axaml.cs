@@ -1,0 +1,8 @@
+using Avalonia.Controls;
+
+namespace DoomScroller.App.Views;
+
+public partial class PollLogPageView : UserControl
+{
+    public PollLogPageView() => InitializeComponent();
+}
