@@ -32,19 +32,19 @@ public static class AppPaths
 
     // Root dirs are platform/XDG truths; the profile scopes beneath them so
     // one profile's purge can never touch another's.
-    private static string ConfigRoot { get; } = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "doomscroller");
+    private static string ConfigRoot { get; } = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.DoNotVerify), "doomscroller");
     /// <summary>
     /// On Linux, .NET maps ApplicationData to XDG_CONFIG_HOME or ~/.config, and
     /// LocalApplicationData to XDG_DATA_HOME or ~/.local/share. These roots are read once at type
     /// initialization, so later environment changes are ignored.
     /// </summary>
-    private static string DataRoot { get; } = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "doomscroller");
+    private static string DataRoot { get; } = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.DoNotVerify), "doomscroller");
     /// <summary>
     /// A non-empty XDG_CACHE_HOME wins on any OS. Otherwise Linux uses ~/.cache/doomscroller, and
     /// other platforms use LocalApplicationData/doomscroller/cache, which lies inside the default
     /// data root.
     /// </summary>
-    private static string CacheRoot { get; } = Environment.GetEnvironmentVariable("XDG_CACHE_HOME") is { Length: > 0 } x ? Path.Combine(x, "doomscroller") : OperatingSystem.IsLinux() ? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".cache", "doomscroller") : Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "doomscroller", "cache");
+    private static string CacheRoot { get; } = Environment.GetEnvironmentVariable("XDG_CACHE_HOME") is { Length: > 0 } x ? Path.Combine(x, "doomscroller") : OperatingSystem.IsLinux() ? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile, Environment.SpecialFolderOption.DoNotVerify), ".cache", "doomscroller") : Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "doomscroller", "cache");
 
     /// <summary>
     /// Example: with profile "work", the config dir becomes &lt;config root&gt;/profiles/work. With

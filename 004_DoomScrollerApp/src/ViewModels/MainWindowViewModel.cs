@@ -834,10 +834,13 @@ public sealed partial class MainWindowViewModel : ViewModelBase
                 // throttle, so far-down channels' uploads surface while the
                 // sweep is still on its way to them.
                 var lastMidPollRefresh = DateTimeOffset.MinValue;
+                // Reports still queued when the sweep returns must not overwrite the summary line.
+                var swept = false;
                 // Progress<T> calls the handler on the context captured at construction. This runs
                 // from the UI thread, so the status and reload calls below run there as well.
                 var progress = new Progress<PollProgress>(p =>
                 {
+                    if (swept) return;
                     PollStatus = $"polling {p.Done}/{p.Total}…";
                     // Throttle: the status text updates on every report, but badges and page
                     // reloads happen at most once per 10 s. lastMidPollRefresh starts at MinValue,
@@ -851,6 +854,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
                         _ = _overviewPage.RefreshAsync();
                 });
                 videos = await _videoPoller.PollAllAsync(progress);
+                swept = true;
                 // Stamped only after the sweep returns. If PollAllAsync throws, the stamp keeps
                 // its old value and the next tick sweeps videos again.
                 _lastVideoPoll = DateTimeOffset.UtcNow;
