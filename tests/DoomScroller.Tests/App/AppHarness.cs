@@ -34,3 +34,24 @@ public static class AppHarness
         return DoomScroller.App.App.Compose(settings, StartupOptions.Parse(["--no-poll"]), out store);
     }
 }
+
+/// <summary>Stored content for the reading pages, put in through the store as the pollers do.</summary>
+public static class Seed
+{
+    public const string Fireship = "UCsBjURrPoezykLs9EqgamOA", Veritasium = "UCHnyfMqiRRG1u-2MsSQLbXA", Linus = "UCXuqSBlHAE6Xw-yeJA0Tunw";
+
+    public static void Content(ContentStore store)
+    {
+        var now = DateTimeOffset.UtcNow;
+        store.UpsertVideos([
+            new("f1", Fireship, "Rust in 100 seconds", now.AddHours(-1), "a fast language", 1000),
+            new("f2", Fireship, "Bun vs Node", now.AddHours(-5), "runtimes", null),
+            new("v1", Veritasium, "The bizarre physics of fire", now.AddHours(-3), "combustion", null),
+            new("l1", Linus, "Building a rust-proof PC", now.AddHours(-2), "hardware", null)], now);
+        store.SetIsShort("f2", true);
+        store.UpsertPosts([
+            new("hn-frontpage:1", "hn-frontpage", "Show HN: a Rust database", "https://x/1", "https://x/1#c", now.AddMinutes(-30), "built in rust", null, "ann"),
+            new("hn-frontpage:2", "hn-frontpage", "Ask HN: gardening?", "https://x/2", null, now.AddHours(-4), "plants", null, null),
+            new("bbc-world:1", "bbc-world", "World news today", "https://x/3", null, now.AddHours(-6), "news", null, null)], now);
+    }
+}
