@@ -5,6 +5,8 @@ using DoomScroller.App.ViewModels;
 using DoomScroller.Core.Storage;
 
 [assembly: Avalonia.Headless.AvaloniaTestApplication(typeof(DoomScroller.Tests.App.AppHarness))]
+// AppPaths holds one active profile per process, so tests run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace DoomScroller.Tests.App;
 
