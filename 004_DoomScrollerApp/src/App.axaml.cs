@@ -65,15 +65,17 @@ public partial class App : Application
     }
 
     /// <summary>Creates the real classes and joins them the way the running app uses them.</summary>
-    public static MainWindowViewModel Compose(AppSettingsService settings, StartupOptions options, out ContentStore store)
+    /// <param name="network">Where HTTP requests go; null for the real network.</param>
+    public static MainWindowViewModel Compose(AppSettingsService settings, StartupOptions options, out ContentStore store,
+        HttpMessageHandler? network = null)
     {
         store = new ContentStore(AppPaths.DbFile);
         var curation = new CurationProvider(AppPaths.SourcesFile);
         var vibes = new VibeProvider(AppPaths.VibesFile);
         var log = new PollLog();
-        var http = Client(new SocketsHttpHandler { AutomaticDecompression = DecompressionMethods.All });
+        var http = Client(network ?? new SocketsHttpHandler { AutomaticDecompression = DecompressionMethods.All });
         // Shorts probing reads the redirect itself, so this client never follows one.
-        var noRedirect = Client(new SocketsHttpHandler { AllowAutoRedirect = false });
+        var noRedirect = Client(network ?? new SocketsHttpHandler { AllowAutoRedirect = false });
         var api = new YouTubeApiService(store, http, () => settings.Current.YouTubeApiKey, log);
         var importer = new SubscriptionImporter(store);
         var shorts = new ShortsClassifier(store, noRedirect);
@@ -94,7 +96,7 @@ public partial class App : Application
 
     private static HttpClient Client(HttpMessageHandler handler)
     {
-        var client = new HttpClient(handler) { Timeout = TimeSpan.FromSeconds(30) };
+        var client = new HttpClient(handler, disposeHandler: false) { Timeout = TimeSpan.FromSeconds(30) };
         client.DefaultRequestHeaders.UserAgent.ParseAdd(UserAgent);
         return client;
     }

@@ -1007,10 +1007,14 @@ public sealed class ContentStore : IDisposable
 
     public void Dispose()
     {
-        _db.Close();
-        // ClearPool must run after Close, so the pooled handle is really released before Dispose.
-        SqliteConnection.ClearPool(_db); // release the file handle (Windows holds files while pooled connections live)
-        _db.Dispose();
+        // Under _gate, so a write still running on another thread finishes before the connection closes.
+        lock (_gate)
+        {
+            _db.Close();
+            // ClearPool must run after Close, so the pooled handle is really released before Dispose.
+            SqliteConnection.ClearPool(_db); // release the file handle (Windows holds files while pooled connections live)
+            _db.Dispose();
+        }
     }
 
     // ---------------------------------------------------------------- shared feed plumbing

@@ -1015,6 +1015,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         string? activeSection = CurrentSection?.Key;
         string? activeSource = CurrentSection?.Sources.FirstOrDefault(s => s.IsActive)?.SourceId;
         bool activeAll = CurrentSection?.IsAllActive ?? false;
+        string? summonSection = SelectedSummonSection?.Key;
 
         Sections.Clear();
         foreach (var section in _curation.Sections)
@@ -1032,6 +1033,8 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         // Re-pointed to the new instance with the same key. It becomes null if the section
         // vanished from the file.
         CurrentSection = Sections.FirstOrDefault(s => s.Key == activeSection);
+        // The summon picker lists the same items, so its pick is re-pointed the same way.
+        SelectedSummonSection = Sections.FirstOrDefault(s => s.Key == summonSection);
     }
 
     private void RefreshBadges()

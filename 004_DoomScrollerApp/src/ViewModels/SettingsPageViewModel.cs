@@ -5,6 +5,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
+using Avalonia.Threading;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Avalonia.Controls.ApplicationLifetimes;
@@ -126,6 +127,7 @@ public sealed partial class SettingsPageViewModel : ViewModelBase
 
         // The first topic starts active, matching IsAppearanceActive's initial true.
         Topics[0].IsActive = true;
+        curation.Changed += () => Dispatcher.UIThread.Post(() => OnPropertyChanged(nameof(CurationError)));
     }
 
     public event Action? TopicSelected;

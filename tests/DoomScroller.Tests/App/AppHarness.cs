@@ -29,11 +29,25 @@ public static class AppHarness
     }
 
     /// <summary>A fresh profile prepared and joined as the app starts it (no launch poll).</summary>
-    public static MainWindowViewModel Start(out ContentStore store, string? profile = null)
+    public static MainWindowViewModel Start(out ContentStore store, string? profile = null, HttpMessageHandler? network = null,
+        Action<AppSettingsService>? configure = null)
     {
         AppPaths.UseProfile(profile ?? "t" + Guid.NewGuid().ToString("N")[..8]);
         var settings = DoomScroller.App.App.Prepare();
-        return DoomScroller.App.App.Compose(settings, StartupOptions.Parse(["--no-poll"]), out store);
+        configure?.Invoke(settings);
+        return DoomScroller.App.App.Compose(settings, StartupOptions.Parse(["--no-poll"]), out store, network);
+    }
+
+    /// <summary>Runs the UI queue until the condition holds (file watchers and pool work are asynchronous).</summary>
+    public static async Task<bool> Until(Func<bool> condition)
+    {
+        for (var i = 0; i < 100; i++)
+        {
+            Avalonia.Threading.Dispatcher.UIThread.RunJobs();
+            if (condition()) return true;
+            await Task.Delay(50);
+        }
+        return condition();
     }
 }
 
