@@ -155,7 +155,7 @@ public sealed class FollowingTests
 
         await feed.UnfollowChannelCommand.ExecuteAsync(linus);
 
-        Assert.DoesNotContain(feed.Videos, v => v.Video.ChannelId == Linus);
+        Assert.True(await AppHarness.Until(() => feed.Videos.Count > 0 && feed.Videos.All(v => v.Video.ChannelId != Linus)));
         Assert.DoesNotContain(Linus, File.ReadAllText(AppPaths.SourcesFile));
         Assert.True(await AppHarness.Until(() => store.GetChannels().All(c => c.ChannelId != Linus)));
     }
