@@ -152,6 +152,7 @@ public sealed class FollowingTests
         var feed = (FeedPageViewModel)vm.CurrentPage;
         await feed.ReloadAsync();
         var linus = feed.Videos.Single(v => v.Video.ChannelId == Linus);
+        Assert.True(await AppHarness.Until(() => Directory.GetFiles(AppPaths.ThumbsDir, "*.img").Length == 3));   // thumbnails cached on disk
 
         await feed.UnfollowChannelCommand.ExecuteAsync(linus);
 
