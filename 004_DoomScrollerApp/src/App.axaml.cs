@@ -51,9 +51,10 @@ public partial class App : Application
     public static AppSettingsService Prepare()
     {
         AppPaths.EnsureCreated();
+        // Seeding never overwrites, and the migration folds the old files into the seeded one.
+        AppPaths.SeedFromWorkingDirectory();
         if (CurationMigration.IsNeeded(AppPaths.GroupsFile, AppPaths.SourcesLocalFile))
             CurationMigration.Run(AppPaths.SourcesFile, AppPaths.GroupsFile, AppPaths.SourcesLocalFile);
-        AppPaths.SeedFromWorkingDirectory();
         AgentGuide.Write();
         var settings = new AppSettingsService();
         settings.Load();

@@ -149,6 +149,7 @@ public sealed partial class CurationProvider
         {
             change(_file);
             _lastText = Save(_file, _path);
+            LastError = null;   // the file just written parses
             Project();
         }
         Changed?.Invoke();

@@ -101,11 +101,11 @@ public sealed partial class FeedPageViewModel : ViewModelBase
     /// Switches the list to a different set of channels: a different feed group,
     /// or a single channel drilled into from the group header.
     /// </summary>
-    public void ShowChannels(string title, IReadOnlyCollection<string> channelIds)
+    public Task ShowChannels(string title, IReadOnlyCollection<string> channelIds)
     {
         GroupTitle = title;
         _channelIds = channelIds;
-        _ = ReloadAsync();
+        return ReloadAsync();
     }
 
     public async Task ReloadAsync()

@@ -198,7 +198,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
                 if (CurrentPage == _overviewPage) _ = _overviewPage.ReloadAsync();
                 // The feed reloads only while no video is open, so a rebuild never replaces the
                 // list under an open video. Polls and summons follow the same rule.
-                if (CurrentPage == _feedPage && _feedPage.SelectedVideo is null) _ = _feedPage.ReloadAsync();
+                if (CurrentPage == _feedPage && _feedPage.SelectedVideo is null) _ = ReloadFeedPageAsync();
             });
         });
         _vibes.Changed += () => Dispatcher.UIThread.Post(RebuildVibeNav);
@@ -425,7 +425,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
             else SummonStatus = $"following {title}";
 
             RefreshBadges();
-            if (CurrentPage == _feedPage) await _feedPage.ReloadAsync();
+            if (CurrentPage == _feedPage) await ReloadFeedPageAsync();
         }
         catch (Exception ex)
         {
@@ -528,6 +528,9 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         // The second argument is false here and true in RemoveGroupKeep; it selects unfollow
         // versus keep-in-Ungrouped.
         _curation.RemoveGroup(group.Group.Key, false);
+        // Summoned channels are 'manual' rows the file sync never deactivates, so unfollow them here
+        // as a video's Unfollow does.
+        foreach (var id in group.Group.ChannelIds.Except(_curation.AllChannelIds)) _store.DeactivateChannel(id);
         // The count comes from the nav item, so it is the group's size before removal.
         DoomLog.Info($"removed group {group.Group.Title} and unfollowed its {group.Group.ChannelIds.Count} channels");
         FinishGroupRemoval();
@@ -758,6 +761,16 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         SetActiveVideos(group: item);
         _feedPage.ShowChannels(item.Title, item.Group.ChannelIds);
         CurrentPage = _feedPage;
+    }
+
+    // Curation hands out new lists on every change, so an open Ungrouped or group list is re-shown
+    // from the current ones (members and title); ALL just reloads.
+    private Task ReloadFeedPageAsync()
+    {
+        if (IsUngroupedActive) return _feedPage.ShowChannels("Ungrouped", _curation.Ungrouped);
+        if (Groups.FirstOrDefault(g => g.IsActive) is { } item && _curation.Groups.FirstOrDefault(g => g.Key == item.Group.Key) is { } group)
+            return _feedPage.ShowChannels(group.Title, group.ChannelIds);
+        return _feedPage.ReloadAsync();
     }
 
     [RelayCommand]

@@ -29,8 +29,11 @@ public sealed class FollowingTests
     {
         var (vm, store, _) = await Started();
         using var _s = store;
+        vm.ShowGroupCommand.Execute(vm.Groups.Single(g => g.Group.Key == "tech"));
+        var feed = (FeedPageViewModel)vm.CurrentPage;
         var text = File.ReadAllText(AppPaths.SourcesFile);
         File.WriteAllText(AppPaths.SourcesFile, text
+            .Replace("title: \"Tech\"", "title: \"Tech Stuff\"")
             .Replace("        channels:\n          - UC4JX40jDee_tINbkjycV4Sg", $"        channels:\n          - {Tester}   # Doom Tester\n          - UC4JX40jDee_tINbkjycV4Sg")
             .Replace("      kottke:\n        title: \"kottke.org\"\n        feed: \"https://feeds.kottke.org/main\"\n        homepage: \"https://kottke.org\"\n", ""));
 
@@ -38,10 +41,15 @@ public sealed class FollowingTests
         Assert.Contains(store.GetChannels(), c => c.ChannelId == Tester && c.Title == "Doom Tester");
         Assert.DoesNotContain(store.GetSources(), s => s.SourceId == "kottke");
         Assert.DoesNotContain(vm.Sections.Single(s => s.Key == "blogs").Sources, s => s.SourceId == "kottke");
+        Assert.True(await AppHarness.Until(() => feed.GroupTitle == "Tech Stuff"));   // the open group is re-shown
 
         File.WriteAllText(AppPaths.SourcesFile, "sections:\n  videos: {broken\n");
         Assert.True(await AppHarness.Until(() => vm.SettingsPage.CurationError is not null));
         Assert.Contains(store.GetChannels(), c => c.ChannelId == Tester);
+        vm.ToggleManageGroupsCommand.Execute(null);
+        vm.ArmGroupRemovalCommand.Execute(vm.Groups.Single(g => g.Group.Key == "gaming"));
+        vm.RemoveGroupKeepCommand.Execute(null);   // an in-app change writes a good file
+        Assert.True(await AppHarness.Until(() => vm.SettingsPage.CurationError is null));
 
         File.WriteAllText(AppPaths.VibesFile, "vibes:\n  solo:\n    title: Solo\n    channels: [" + Tester + "]\n");
         Assert.True(await AppHarness.Until(() => vm.Vibes.Count == 1 && vm.Vibes[0].Title == "Solo"));
@@ -72,8 +80,11 @@ public sealed class FollowingTests
         vm.NewGroupName = "Testers";
         vm.AddNewGroupCommand.Execute(null);
         Assert.Equal("Testers", vm.SelectedFollowGroup.Label);
+        vm.ShowGroupCommand.Execute(vm.Groups.Single(g => g.Title == "Testers"));
+        var feed = (FeedPageViewModel)vm.CurrentPage;
         await Summon(vm, "@doomtester");
         Assert.Equal("following Doom Tester · 1 video", vm.SummonStatus);
+        Assert.True(await AppHarness.Until(() => feed.Videos.Any(v => v.Video.ChannelId == Tester)));   // the open group shows it
         Assert.Equal("Testers", vm.Groups.Single(g => g.Group.ChannelIds.Contains(Tester)).Title);
 
         vm.SelectedFollowGroup = vm.FollowGroups[0];
@@ -87,6 +98,11 @@ public sealed class FollowingTests
         Assert.Contains(net.Requests, r => r.Contains("forHandle=%40Fireship"));
         await Summon(vm, "https://www.youtube.com/@nobody-here");
         Assert.Equal("the summoning fizzled — YouTube didn't answer. Try again.", vm.SummonStatus);
+
+        vm.ToggleManageGroupsCommand.Execute(null);
+        vm.ArmGroupRemovalCommand.Execute(vm.Groups.Single(g => g.Title == "Testers"));
+        vm.RemoveGroupUnfollowCommand.Execute(null);
+        Assert.DoesNotContain(store.GetChannels(), c => c.ChannelId == Tester);   // summoned ('manual') channels too
     }
 
     [AvaloniaFact]
@@ -129,7 +145,8 @@ public sealed class FollowingTests
         vm.ToggleManageGroupsCommand.Execute(null);
         vm.ArmGroupRemovalCommand.Execute(vm.Groups.Single(g => g.Group.Key == "gaming"));
         vm.RemoveGroupUnfollowCommand.Execute(null);
-        Assert.True(await AppHarness.Until(() => store.GetChannels().All(c => c.ChannelId != "UC7_YxT-KID8kRbqZo7MyscQ")));
+        Assert.True(await AppHarness.Until(() => vm.Groups.All(g => g.Group.Key != "gaming")));
+        Assert.DoesNotContain(store.GetChannels(), c => c.ChannelId == "UC7_YxT-KID8kRbqZo7MyscQ");
         Assert.Contains(store.GetChannels(), c => c.ChannelId == Fireship);
 
         vm.ShowSectionCommand.Execute(vm.Sections.Single(s => s.Key == "news"));

@@ -21,6 +21,7 @@ public sealed class LifetimeTests
 
         Assert.True(File.Exists(AppPaths.VibesFile));
         Assert.Contains("UColdoldoldoldoldoldold1", File.ReadAllText(AppPaths.SourcesFile));
+        Assert.Contains("UC4JX40jDee_tINbkjycV4Sg   # Tech With Tim", File.ReadAllText(AppPaths.SourcesFile));   // seeded, then migrated into
         Assert.True(File.Exists(AppPaths.GroupsFile + ".pre-curation.bak") && !File.Exists(AppPaths.GroupsFile));
         Assert.Contains(AppPaths.DbFile, File.ReadAllText(Path.Combine(AppPaths.ConfigDir, "AGENTS.md")));
         Assert.Equal(File.ReadAllText(Path.Combine(AppPaths.ConfigDir, "AGENTS.md")), File.ReadAllText(Path.Combine(AppPaths.ConfigDir, "CLAUDE.md")));
