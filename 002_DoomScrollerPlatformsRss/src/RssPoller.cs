@@ -1,4 +1,5 @@
 using System.Net;
+using DoomScroller.Core.Ingest;
 using DoomScroller.Core.Models;
 using DoomScroller.Core.Services;
 using DoomScroller.Core.Storage;
@@ -14,8 +15,6 @@ public sealed class RssPoller
     private static readonly TimeSpan RequestTimeout = TimeSpan.FromSeconds(20);
     private static readonly TimeSpan DefaultRetryAfter = TimeSpan.FromHours(1);
     private const int MaxFeedBytes = 10 * 1024 * 1024;
-
-    private enum Result { Updated, NotModified, Error, Deferred }
 
     private readonly ContentStore store;
     private readonly HttpClient http;
@@ -45,17 +44,17 @@ public sealed class RssPoller
                 var (result, inserted) = await PollSourceAsync(source, ct);
                 switch (result)
                 {
-                    case Result.Updated:
+                    case PollOutcome.Updated:
                         Interlocked.Increment(ref polled);
                         Interlocked.Add(ref newItems, inserted);
                         break;
-                    case Result.NotModified:
+                    case PollOutcome.NotModified:
                         Interlocked.Increment(ref notModified);
                         break;
-                    case Result.Error:
+                    case PollOutcome.Error:
                         Interlocked.Increment(ref errors);
                         break;
-                    case Result.Deferred:
+                    case PollOutcome.Deferred:
                         Interlocked.Increment(ref deferred);
                         break;
                 }
@@ -73,7 +72,7 @@ public sealed class RssPoller
     public async Task<int> PollSourceNowAsync(Source source, CancellationToken ct = default) =>
         (await PollSourceAsync(source, ct)).NewItems;
 
-    private async Task<(Result Result, int NewItems)> PollSourceAsync(Source source, CancellationToken ct)
+    private async Task<(PollOutcome Outcome, int NewItems)> PollSourceAsync(Source source, CancellationToken ct)
     {
         try
         {
@@ -89,7 +88,7 @@ public sealed class RssPoller
             {
                 store.SaveSourcePollNotModified(source.SourceId, now);
                 log?.Add("RSS", source.Title, PollEventKind.Unchanged, "304 not modified");
-                return (Result.NotModified, 0);
+                return (PollOutcome.NotModified, 0);
             }
             if (response.StatusCode == HttpStatusCode.TooManyRequests)
             {
@@ -98,13 +97,13 @@ public sealed class RssPoller
                 var until = retry?.Date ?? now + (retry?.Delta ?? DefaultRetryAfter);
                 store.SaveSourceRateLimited(source.SourceId, until, now);
                 log?.Add("RSS", source.Title, PollEventKind.RateLimited, $"HTTP 429 — retry after {until.ToLocalTime():HH:mm}");
-                return (Result.Deferred, 0);
+                return (PollOutcome.Deferred, 0);
             }
             if (!response.IsSuccessStatusCode)
             {
                 store.SaveSourcePollError(source.SourceId, $"HTTP {(int)response.StatusCode}", now);
                 log?.Add("RSS", source.Title, PollEventKind.Error, $"HTTP {(int)response.StatusCode}");
-                return (Result.Error, 0);
+                return (PollOutcome.Error, 0);
             }
 
             await using var capped = new SizeCappedStream(await response.Content.ReadAsStreamAsync(perRequest.Token), MaxFeedBytes);
@@ -117,7 +116,7 @@ public sealed class RssPoller
                 now);
             log?.Add("RSS", source.Title, inserted > 0 ? PollEventKind.New : PollEventKind.Unchanged,
                 inserted > 0 ? $"{inserted} new post{(inserted == 1 ? "" : "s")} (of {posts.Count} in feed)" : "feed read, nothing new");
-            return (Result.Updated, inserted);
+            return (PollOutcome.Updated, inserted);
         }
         catch (OperationCanceledException) when (ct.IsCancellationRequested)
         {
@@ -127,7 +126,7 @@ public sealed class RssPoller
         {
             store.SaveSourcePollError(source.SourceId, ex.Message, DateTimeOffset.UtcNow);
             log?.Add("RSS", source.Title, PollEventKind.Error, ex.Message);
-            return (Result.Error, 0);
+            return (PollOutcome.Error, 0);
         }
     }
 }

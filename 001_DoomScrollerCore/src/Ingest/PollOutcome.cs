@@ -5,5 +5,7 @@ public enum PollOutcome
 {
     Updated,
     NotModified,
-    Error
+    Error,
+    /// <summary>Rate-limited (HTTP 429); the feed is retried after the host's window.</summary>
+    Deferred
 }
