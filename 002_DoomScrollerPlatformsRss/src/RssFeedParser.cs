@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Text.RegularExpressions;
 using System.Xml;
 using System.Xml.Linq;
@@ -119,9 +120,9 @@ public static partial class RssFeedParser
             var commentsUrl = item.Element("comments")?.Value.Trim();
             // The RSS author element wins; dc:creator is used only when author is absent.
             var author = item.Element("author")?.Value.Trim() ?? item.Element(Dc + "creator")?.Value.Trim();
-            // The id uses the guid when present, so a post keeps its identity if its link changes;
-            // without a guid the link serves as the id.
-            items.Add(new PostUpsert(ItemId(sourceId, guid ?? link), sourceId, TitleOrDerived(title, summary),
+            // The id uses the guid when present and not empty, so a post keeps its identity if its
+            // link changes; without one the link serves as the id.
+            items.Add(new PostUpsert(ItemId(sourceId, string.IsNullOrEmpty(guid) ? link : guid), sourceId, TitleOrDerived(title, summary),
                 link, commentsUrl, published, summary, imageUrl, author));
         }
 
@@ -155,7 +156,7 @@ public static partial class RssFeedParser
             var summary = Summarize(contentHtml);
             var imageUrl = MediaImage(entry) ?? FirstImgSrc(contentHtml);
             var author = entry.Element(Atom + "author")?.Element(Atom + "name")?.Value.Trim();
-            items.Add(new PostUpsert(ItemId(sourceId, guid ?? link), sourceId, TitleOrDerived(title, summary),
+            items.Add(new PostUpsert(ItemId(sourceId, string.IsNullOrEmpty(guid) ? link : guid), sourceId, TitleOrDerived(title, summary),
                 link, null, published, summary, imageUrl, author));
         }
 
@@ -193,7 +194,7 @@ public static partial class RssFeedParser
     /// Null or unparseable text gives null, which callers replace with a fallback time.
     /// </summary>
     private static DateTimeOffset? TryDate(string? value) =>
-        DateTimeOffset.TryParse(value, out var parsed) ? parsed : null;
+        DateTimeOffset.TryParse(value, CultureInfo.InvariantCulture, out var parsed) ? parsed : null;
 
     /// <summary>
     /// Media content tagged as an image comes first, then any thumbnail; the search covers all

@@ -1,6 +1,7 @@
 // Stand-in for YouTube (not the real service): answers the requests DoomScroller makes of YouTube's
 // feed, page, oEmbed, Shorts, thumbnail and Data API v3 addresses, each computed from the request
 // and the tester's data.json. Used by Program.cs (the HTTPS proxy) and by tests as a message handler.
+using System.Globalization;
 using System.IO.Compression;
 using System.Security.Cryptography;
 using System.Text;
@@ -94,7 +95,7 @@ public static class Responder
             new XElement(Atom + "title", channel.Title),
             Newest(channel).Take(15).Select(v => new XElement(Atom + "entry",
                 new XElement(Yt + "videoId", v.Id), new XElement(Yt + "channelId", channel.Id),
-                new XElement(Atom + "title", v.Title), new XElement(Atom + "published", v.Published.ToString("yyyy-MM-dd'T'HH:mm:sszzz")),
+                new XElement(Atom + "title", v.Title), new XElement(Atom + "published", v.Published.ToString("yyyy-MM-dd'T'HH:mm:sszzz", CultureInfo.InvariantCulture)),
                 new XElement(Media + "group", new XElement(Media + "description", v.Description),
                     new XElement(Media + "community", new XElement(Media + "statistics", new XAttribute("views", v.Views)))))));
         var body = new XDocument(feed).ToString();

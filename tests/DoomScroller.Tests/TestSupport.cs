@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Net;
 using System.Text;
 
@@ -30,6 +31,14 @@ public static class TestData
 {
     public static string Read(string name) => System.IO.File.ReadAllText(System.IO.Path.Combine(AppContext.BaseDirectory, "Data", name));
     public static Stream Stream(string text) => new MemoryStream(Encoding.UTF8.GetBytes(text));
+
+    /// <summary>Runs the call under the named culture (th-TH: Buddhist calendar), then restores the current one.</summary>
+    public static T InCulture<T>(string name, Func<T> call)
+    {
+        var current = CultureInfo.CurrentCulture;
+        CultureInfo.CurrentCulture = new CultureInfo(name);
+        try { return call(); } finally { CultureInfo.CurrentCulture = current; }
+    }
 
     /// <summary>Polls a condition for up to five seconds (file watchers are asynchronous).</summary>
     public static bool Eventually(Func<bool> condition)

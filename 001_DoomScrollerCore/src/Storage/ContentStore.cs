@@ -1,3 +1,4 @@
+using System.Globalization;
 using DoomScroller.Core.Models;
 using Microsoft.Data.Sqlite;
 
@@ -1094,11 +1095,11 @@ public sealed class ContentStore : IDisposable
     /// comparison and ORDER BY match time order.
     /// </summary>
     private static string Iso(DateTimeOffset t) =>
-        t.ToUniversalTime().ToString("yyyy-MM-dd'T'HH:mm:ss'Z'");
+        t.ToUniversalTime().ToString("yyyy-MM-dd'T'HH:mm:ss'Z'", CultureInfo.InvariantCulture);
 
     /// <summary>7-digit fractional timestamp for starred_at, so star order holds below second granularity.</summary>
     private static string IsoPrecise(DateTimeOffset t) =>
-        t.ToUniversalTime().ToString("yyyy-MM-dd'T'HH:mm:ss.fffffff'Z'");
+        t.ToUniversalTime().ToString("yyyy-MM-dd'T'HH:mm:ss.fffffff'Z'", CultureInfo.InvariantCulture);
 
     // ---------------------------------------------------------------- query helpers
 

@@ -31,9 +31,10 @@ public static class InfiniteScroll
 
     private static void OnScrollChanged(object? sender, ScrollChangedEventArgs e)
     {
-        // ScrollChanged bubbles, so a nested ScrollViewer's event is measured against that inner
-        // viewer, not only the attached one.
-        if (sender is not Control control || e.Source is not ScrollViewer scrollViewer)
+        // ScrollChanged bubbles: only the attached control's own viewer (itself, or the one in its
+        // template) is measured, not a viewer nested in its items.
+        if (sender is not Control control || e.Source is not ScrollViewer scrollViewer
+            || (scrollViewer != control && scrollViewer.TemplatedParent != control))
         {
             return;
         }

@@ -115,6 +115,9 @@ public sealed partial class FeedPageViewModel : ViewModelBase
         // it.
         var generation = ++_loadGeneration;
         IsLoading = true;
+        // Load-more stays off until this page is in, so no later page is fetched for the list
+        // that this reload replaces.
+        HasMore = false;
         var items = await QueryPageAsync(0);
         if (generation != _loadGeneration) return; // a newer ReloadAsync owns the list now
         // The list is cleared only after the query returns, so the old rows stay visible while a

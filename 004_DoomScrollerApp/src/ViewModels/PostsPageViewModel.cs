@@ -73,6 +73,9 @@ public sealed partial class PostsPageViewModel : ViewModelBase
         // Each reload takes a new generation number, so results from an older, slower query are
         // dropped instead of overwriting a newer filter.
         int generation = ++_loadGeneration;
+        // Load-more stays off until this page is in, so no later page is fetched for the list
+        // that this reload replaces.
+        HasMore = false;
         var items = await QueryPageAsync(0);
         if (generation != _loadGeneration)
         {

@@ -156,7 +156,7 @@ public sealed class FollowingTests
         Assert.Equal("Delete 2 sources", vm.RemoveMarkedLabel);
         vm.RemoveMarkedSourcesCommand.Execute(null);
         Assert.True(await AppHarness.Until(() => vm.CurrentSection?.Sources.Count == 4));
-        Assert.Equal(4, store.GetSources().Count(s => s.Section == "news"));
+        Assert.True(await AppHarness.Until(() => store.GetSources().Count(s => s.Section == "news") == 4));   // synced in the background
     }
 
     [AvaloniaFact]

@@ -1,4 +1,5 @@
 using Avalonia.Headless.XUnit;
+using CommunityToolkit.Mvvm.Input;
 using DoomScroller.App.ViewModels;
 using DoomScroller.Core.Models;
 
@@ -46,12 +47,39 @@ public sealed class ReadingTests
         await next.InitializeAsync();
         var again = (FeedPageViewModel)next.CurrentPage;
         Assert.True(again.HideShorts && again.UnwatchedOnly);
+
+        store.UpsertVideos(Enumerable.Range(0, 120).Select(i =>
+            new VideoUpsert($"p{i}", Seed.Fireship, $"page {i}", DateTimeOffset.UtcNow.AddDays(-1).AddMinutes(-i), "", null)), DateTimeOffset.UtcNow);
+        again.UnwatchedOnly = false;
+        await ScrollToEndDuringReload(again.ReloadAsync, again.LoadMoreCommand, () => again.Videos.Select(v => v.VideoId));
+    }
+
+    /// <summary>
+    /// A scroll to the end (as InfiniteScroll runs it) while a reload runs fetches no page for the list
+    /// that the reload replaces: one more scroll after it gives the same rows as a plain reload and one.
+    /// </summary>
+    private static async Task ScrollToEndDuringReload(Func<Task> reload, IAsyncRelayCommand loadMore, Func<IEnumerable<string>> ids)
+    {
+        await reload();
+        await loadMore.ExecuteAsync(null);
+        var twoPages = ids().ToList();
+        Assert.Equal(100, twoPages.Count);
+        var running = reload();
+        if (loadMore.CanExecute(null)) await loadMore.ExecuteAsync(null);
+        await running;
+        await loadMore.ExecuteAsync(null);
+        Assert.Equal(twoPages, ids());
     }
 
     [AvaloniaFact]
     public async Task Feed_sections_list_posts_mark_read_and_badge_unread()
     {
-        var vm = await Started();
+        var vm = await Started(store => store.UpsertPosts(Enumerable.Range(0, 120).Select(i => new PostUpsert($"guardian-world:{i}",
+            "guardian-world", $"story {i}", $"https://x/g{i}", null, DateTimeOffset.UtcNow.AddDays(-1).AddMinutes(-i), null, null, null)), DateTimeOffset.UtcNow));
+        vm.ShowSectionCommand.Execute(vm.Sections.Single(s => s.Key == "news"));
+        var news = (PostsPageViewModel)vm.CurrentPage;
+        await ScrollToEndDuringReload(news.ReloadAsync, news.LoadMoreCommand, () => news.Posts.Select(p => p.ItemId));
+
         var discussions = vm.Sections.Single(s => s.Key == "discussions");
         vm.ShowSectionCommand.Execute(discussions);
         var posts = (PostsPageViewModel)vm.CurrentPage;

@@ -42,6 +42,9 @@ public sealed class ContentStoreTests : IDisposable
         Assert.Equal(1, inserted);
         Assert.Equal(["new", "old"], _store.Query(new VideoQuery { ChannelIds = ["UCa"] }).Select(v => v.VideoId));
         Assert.Equal("renamed", _store.Query(new VideoQuery { ChannelIds = ["UCa"] })[1].Title);
+        // Stored times keep their order and value whatever calendar the writing culture uses.
+        TestData.InCulture("th-TH", () => _store.UpsertVideos([V("thai", "UCa", 2)], Now));
+        Assert.Equal(Now.AddDays(-2).ToUnixTimeSeconds(), _store.Query(new VideoQuery { ChannelIds = ["UCa"] })[1].PublishedAt.ToUnixTimeSeconds());
 
         _store.SyncSources([("s1", "news", "S1", "http://x/feed", null)]);
         _store.PostIngestCutoff = id => id == "s1" ? Now.AddDays(-7) : null;

@@ -35,6 +35,16 @@ public sealed class RssFeedParserTests
         Assert.EndsWith("…", posts[1].Title);
         Assert.True(posts[1].Title!.Length <= 91);
         Assert.Equal(("https://x/3", "(untitled)", Now), (posts[2].Link, posts[2].Title, posts[2].PublishedAt));
+
+        // An empty guid leaves the link as the id; dates read the same under any culture.
+        var blank = TestData.InCulture("th-TH", () => Parse("""
+            <rss><channel>
+              <item><link>https://x/a</link><guid></guid><pubDate>Tue, 02 Jan 2024 10:00:00 GMT</pubDate></item>
+              <item><link>https://x/b</link><guid> </guid></item>
+            </channel></rss>
+            """));
+        Assert.Equal(["src:https://x/a", "src:https://x/b"], blank.Select(p => p.ItemId));
+        Assert.Equal(new DateTimeOffset(2024, 1, 2, 10, 0, 0, TimeSpan.Zero), blank[0].PublishedAt);
     }
 
     [Fact]
@@ -49,6 +59,7 @@ public sealed class RssFeedParserTests
             """);
         Assert.Equal(("src:tag:1", "https://x/a", "body", "Bo"), (atom.Single().ItemId, atom[0].Link, atom[0].Summary, atom[0].Author));
         Assert.Equal(new DateTimeOffset(2024, 3, 1, 0, 0, 0, TimeSpan.Zero), atom[0].PublishedAt);
+        Assert.Equal("src:https://x/e", Parse("""<feed xmlns="http://www.w3.org/2005/Atom"><entry><id></id><link href="https://x/e"/></entry></feed>""").Single().ItemId);
 
         var rdf = Parse("""
             <rdf:RDF xmlns:rdf="http://www.w3.org/1999/02/22-rdf-syntax-ns#" xmlns="http://purl.org/rss/1.0/" xmlns:dc="http://purl.org/dc/elements/1.1/">
