@@ -1,5 +1,4 @@
 using System;
-using System.Runtime;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.Templates;
@@ -56,16 +55,16 @@ public partial class MainWindow : Window
     /// <summary>The window's templates — nav rows, their panels and the pages — come from the builders.</summary>
     private void UseTemplates()
     {
-        SectionList.ItemTemplate = Template<SectionNavItemViewModel>(MainWindowXamlBuilders.BuildNavButton);
-        SectionList.ItemsPanel = StackOf(MainWindowXamlBuilders.BuildStackPanel);
-        GroupList.ItemTemplate = Template<GroupNavItemViewModel>(MainWindowXamlBuilders.BuildMainLayout);
-        GroupList.ItemsPanel = StackOf(MainWindowXamlBuilders.BuildSpacedStackPanel);
-        VibeList.ItemTemplate = Template<VibeNavItemViewModel>(MainWindowXamlBuilders.BuildNavButton2);
-        VibeList.ItemsPanel = StackOf(MainWindowXamlBuilders.BuildSpacedStackPanelAlt);
-        TopicList.ItemTemplate = Template<SettingsTopicViewModel>(MainWindowXamlBuilders.BuildNavButton3);
-        TopicList.ItemsPanel = StackOf(MainWindowXamlBuilders.BuildSpacedStackPanel2);
-        SourceList.ItemTemplate = Template<SourceNavItemViewModel>(MainWindowXamlBuilders.BuildPageLayout);
-        SourceList.ItemsPanel = StackOf(MainWindowXamlBuilders.BuildSpacedStackPanel2);
+        SectionList.ItemTemplate = Template<SectionNavItemViewModel>(MainWindowXamlBuilders.BuildSectionNavButton);
+        SectionList.ItemsPanel = StackOf(MainWindowXamlBuilders.BuildSectionListPanel);
+        GroupList.ItemTemplate = Template<GroupNavItemViewModel>(MainWindowXamlBuilders.BuildGroupRow);
+        GroupList.ItemsPanel = StackOf(MainWindowXamlBuilders.BuildGroupListPanel);
+        VibeList.ItemTemplate = Template<VibeNavItemViewModel>(MainWindowXamlBuilders.BuildVibeNavButton);
+        VibeList.ItemsPanel = StackOf(MainWindowXamlBuilders.BuildVibeListPanel);
+        TopicList.ItemTemplate = Template<SettingsTopicViewModel>(MainWindowXamlBuilders.BuildTopicNavButton);
+        TopicList.ItemsPanel = StackOf(MainWindowXamlBuilders.BuildTopicAndSourceListPanel);
+        SourceList.ItemTemplate = Template<SourceNavItemViewModel>(MainWindowXamlBuilders.BuildSourceRow);
+        SourceList.ItemsPanel = StackOf(MainWindowXamlBuilders.BuildTopicAndSourceListPanel);
         PageHost.DataTemplates.AddRange(
         [
             Template<FeedPageViewModel>(MainWindowXamlBuilders.BuildFeedPage),

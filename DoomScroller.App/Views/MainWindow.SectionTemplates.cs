@@ -1,29 +1,9 @@
 using System;
-using System.Net.Http;
 using Avalonia;
 using Avalonia.Controls;
-using Avalonia.Controls.Primitives;
 using Avalonia.Data;
-using Avalonia.Input;
 using Avalonia.Layout;
-using Avalonia.Markup.Xaml;
 using Avalonia.Media;
-using Avalonia.Media.Imaging;
-using Avalonia.Media.Transformation;
-using Avalonia.Threading;
-using CommunityToolkit.Mvvm.ComponentModel;
-using CommunityToolkit.Mvvm.Input;
-using DoomScroller.App.ViewModels;
-using DoomScroller.App.Views;
-using DoomScroller.Platforms.Rss;
-using DoomScroller.Platforms.YouTube;
-using DoomScroller.Core.Models;
-using Avalonia.Styling;
-using Avalonia.Animation;
-using Avalonia.Animation.Easings;
-using System.Security.Cryptography;
-using System.Collections.Concurrent;
-using Avalonia.Input.Raw;
 
 namespace DoomScroller.App.Views;
 
@@ -31,7 +11,7 @@ public partial class MainWindow : Window
 {
     private partial class MainWindowXamlBuilders
     {
-        public static object BuildStackPanel(IServiceProvider serviceProvider)
+        public static object BuildSectionListPanel(IServiceProvider serviceProvider)
         {
             var panel = new StackPanel();
             // Template priority lets a locally set Spacing still override this default.
@@ -39,7 +19,7 @@ public partial class MainWindow : Window
             return panel;
         }
 
-        public static object BuildNavButton(IServiceProvider serviceProvider)
+        public static object BuildSectionNavButton(IServiceProvider serviceProvider)
         {
             var button = new Button();
             button.Classes.Add("nav");

@@ -12,7 +12,7 @@ public partial class MainWindow : Window
         /// The command is looked up on the window, since inside the template the DataContext is the
         /// item.
         /// </summary>
-        public static object BuildNavButton3(IServiceProvider serviceProvider)
+        public static object BuildTopicNavButton(IServiceProvider serviceProvider)
         {
             var button = new Button();
             button.Classes.Add("nav");
@@ -28,7 +28,7 @@ public partial class MainWindow : Window
             return button;
         }
 
-        public static object BuildSpacedStackPanel2(IServiceProvider serviceProvider)
+        public static object BuildTopicAndSourceListPanel(IServiceProvider serviceProvider)
         {
             var panel = new StackPanel();
             // Template priority sets 4 as the default spacing, which a local value set on the
@@ -37,7 +37,7 @@ public partial class MainWindow : Window
             return panel;
         }
 
-        public static object BuildPageLayout(IServiceProvider serviceProvider)
+        public static object BuildSourceRow(IServiceProvider serviceProvider)
         {
             var grid = new Grid { ColumnDefinitions = new ColumnDefinitions("*,Auto") };
 

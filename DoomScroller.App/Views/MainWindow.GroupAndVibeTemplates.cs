@@ -30,7 +30,7 @@ public partial class MainWindow : Window
         /// A group row: a nav button holding the group's name and badge chip, with a
         /// remove button beside it.
         /// </summary>
-        public static object BuildMainLayout(IServiceProvider serviceProvider)
+        public static object BuildGroupRow(IServiceProvider serviceProvider)
         {
             // The star column takes the leftover width and the Auto column fits the remove button,
             // so the button keeps its size while the name shrinks.
@@ -89,7 +89,7 @@ public partial class MainWindow : Window
             return root;
         }
 
-        public static object BuildSpacedStackPanel(IServiceProvider serviceProvider)
+        public static object BuildGroupListPanel(IServiceProvider serviceProvider)
         {
             var panel = new StackPanel();
             // Set at Template priority, so a local value on the panel still replaces the 4-pixel
@@ -101,7 +101,7 @@ public partial class MainWindow : Window
         /// <summary>
         /// A nav button with an icon and a label.
         /// </summary>
-        public static object BuildNavButton2(IServiceProvider serviceProvider)
+        public static object BuildVibeNavButton(IServiceProvider serviceProvider)
         {
             var button = new Button();
             button.Classes.Add("nav");
@@ -130,7 +130,7 @@ public partial class MainWindow : Window
             return button;
         }
 
-        public static object BuildSpacedStackPanelAlt(IServiceProvider serviceProvider)
+        public static object BuildVibeListPanel(IServiceProvider serviceProvider)
         {
             var panel = new StackPanel();
             panel.SetValue(StackPanel.SpacingProperty, 4d, BindingPriority.Template);
