@@ -187,8 +187,8 @@ public sealed partial class ChannelResolver
         var json = await _http.GetStringAsync(oembedUrl, ct);
         using var doc = JsonDocument.Parse(json);
         // A present but null author_url also yields null, which the caller turns into an error.
-        return doc.RootElement.TryGetProperty("author_url", out var name)
-            ? (string?)name.GetString() : null;
+        return doc.RootElement.TryGetProperty("author_url", out var authorUrl)
+            ? authorUrl.GetString() : null;
     }
 
     private async Task<string> GetHandlePageAsync(string handle, CancellationToken ct)

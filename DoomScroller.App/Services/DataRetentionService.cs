@@ -18,17 +18,17 @@ public sealed class DataRetentionService
     public const string VideosKey = "videos";
 
     private readonly ContentStore _store;
-    private readonly CurationProvider _sources;
+    private readonly CurationProvider _curation;
     private readonly AppSettingsService _settings;
     private Dictionary<string, string> _sectionBySource = new(StringComparer.Ordinal);
 
-    public DataRetentionService(ContentStore store, CurationProvider sources, AppSettingsService settings)
+    public DataRetentionService(ContentStore store, CurationProvider curation, AppSettingsService settings)
     {
         _store = store;
-        _sources = sources;
+        _curation = curation;
         _settings = settings;
         RebuildSectionIndex();
-        sources.Changed += RebuildSectionIndex;
+        curation.Changed += RebuildSectionIndex;
 
         store.VideoIngestCutoff = () => CutoffFor(VideosKey, DateTimeOffset.UtcNow);
         store.PostIngestCutoff = sourceId =>
@@ -36,7 +36,7 @@ public sealed class DataRetentionService
     }
 
     private void RebuildSectionIndex() =>
-        _sectionBySource = _sources.Sources.ToDictionary(s => s.Key, s => s.Section, StringComparer.Ordinal);
+        _sectionBySource = _curation.Sources.ToDictionary(s => s.Key, s => s.Section, StringComparer.Ordinal);
 
     public int EffectiveDays(string sectionKey) =>
         _settings.Current.RetentionOverrides.TryGetValue(sectionKey, out var d) ? d : _settings.Current.RetentionDays;
@@ -50,24 +50,24 @@ public sealed class DataRetentionService
     public PruneOutcome PruneNow(DateTimeOffset now)
     {
         var videoCutoff = CutoffFor(VideosKey, now);
-        var postsRemoved = videoCutoff is { } vc ? _store.PruneVideos(vc) : 0;
+        var videosRemoved = videoCutoff is { } vc ? _store.PruneVideos(vc) : 0;
 
         // Prune each source's posts at its own section's cutoff.
-        var bySection = _sources.Sources
+        var sourceCutoffs = _curation.Sources
             .Select(s => (s.Key, Cutoff: CutoffFor(s.Section, now)))
             .Where(s => s.Cutoff is not null)
             .Select(s => (s.Key, s.Cutoff!.Value))
             .ToList();
-        var postVideosRemoved = bySection.Count > 0 ? _store.PrunePosts(bySection) : 0;
+        var postsRemoved = sourceCutoffs.Count > 0 ? _store.PrunePosts(sourceCutoffs) : 0;
 
-        return new PruneOutcome(postsRemoved, postVideosRemoved, PruneThumbnails(now));
+        return new PruneOutcome(videosRemoved, postsRemoved, PruneThumbnails(now));
     }
 
     private int PruneThumbnails(DateTimeOffset now)
     {
         // One global thumbs dir, so prune only with the most permissive cutoff present —
         // anything kept anywhere keeps its art. A section with no limit disables pruning.
-        var days = _sources.Sections.Select(s => EffectiveDays(s.Key))
+        var days = _curation.Sections.Select(s => EffectiveDays(s.Key))
             .Append(EffectiveDays(VideosKey)).ToList();
         if (days.Any(d => d <= 0)) return 0;
         if (!Directory.Exists(AppPaths.ThumbsDir)) return 0;

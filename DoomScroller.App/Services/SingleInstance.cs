@@ -13,7 +13,7 @@ public static class SingleInstance
     private const string QuitName = ".quit-request";
 
     private static FileStream? _lock;
-    private static FileSystemWatcher? _watcher;
+    private static FileSystemWatcher? _focusWatcher;
     private static FileSystemWatcher? _quitWatcher;
 
     // Takes the lock if this is the first process to ask for it; false means another process already holds it.
@@ -38,8 +38,8 @@ public static class SingleInstance
 
     public static void Release()
     {
-        _watcher?.Dispose();
-        _watcher = null;
+        _focusWatcher?.Dispose();
+        _focusWatcher = null;
         _quitWatcher?.Dispose();
         _quitWatcher = null;
         var lockRef = _lock;
@@ -160,13 +160,13 @@ public static class SingleInstance
         try
         {
             var dir = AppPaths.DataDir;
-            _watcher = new FileSystemWatcher(dir, FocusName)
+            _focusWatcher = new FileSystemWatcher(dir, FocusName)
             {
                 NotifyFilter = NotifyFilters.FileName | NotifyFilters.LastWrite | NotifyFilters.CreationTime,
                 EnableRaisingEvents = true,
             };
-            _watcher.Created += OnFocusFileChanged;
-            _watcher.Changed += OnFocusFileChanged;
+            _focusWatcher.Created += OnFocusFileChanged;
+            _focusWatcher.Changed += OnFocusFileChanged;
 
             void OnFocusFileChanged(object? sender, FileSystemEventArgs e)
             {
