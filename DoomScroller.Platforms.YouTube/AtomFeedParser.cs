@@ -8,10 +8,10 @@ namespace DoomScroller.Platforms.YouTube;
 /// </summary>
 public static class AtomFeedParser
 {
-    private static readonly System.Xml.Linq.XNamespace Atom = "http://www.w3.org/2005/Atom";
-    private static readonly System.Xml.Linq.XNamespace Yt = "http://www.youtube.com/xml/schemas/2015";
-    private static readonly System.Xml.Linq.XNamespace Media = "http://search.yahoo.com/mrss/";
-    private const int MaxDescriptionLength = 500;
+    private static readonly XNamespace Atom = "http://www.w3.org/2005/Atom";
+    private static readonly XNamespace Yt = "http://www.youtube.com/xml/schemas/2015";
+    private static readonly XNamespace Media = "http://search.yahoo.com/mrss/";
+    internal const int MaxDescriptionLength = 500;
 
     /// <summary>
     /// Convenience wrapper that drops the channel title and returns only the parsed entries.
@@ -20,10 +20,10 @@ public static class AtomFeedParser
 
     public static ParsedFeed ParseFeed(Stream xml)
     {
-        var doc = System.Xml.Linq.XDocument.Load(xml);
+        var doc = XDocument.Load(xml);
         var channelTitle = doc.Root?.Element(Atom + "title")?.Value;
         var entries = new List<VideoUpsert>();
-        foreach (var entry in doc.Root?.Elements(Atom + "entry") ?? Enumerable.Empty<System.Xml.Linq.XElement>())
+        foreach (var entry in doc.Root?.Elements(Atom + "entry") ?? Enumerable.Empty<XElement>())
         {
             var videoId = entry.Element(Yt + "videoId")?.Value;
             var channelId = entry.Element(Yt + "channelId")?.Value;

@@ -317,7 +317,7 @@ public sealed class YouTubeApiService
 
             string? description = snippet.TryGetProperty("description", out var desc) ? desc.GetString() : null;
             // Descriptions are capped at 500 characters before storage.
-            if (description?.Length > 500) description = description[..500];
+            if (description?.Length > AtomFeedParser.MaxDescriptionLength) description = description[..AtomFeedParser.MaxDescriptionLength];
 
             list.Add(new VideoUpsert(videoId, channelId, title, publishedAt, description, null));
         }

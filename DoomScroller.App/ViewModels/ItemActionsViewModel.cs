@@ -1,3 +1,4 @@
+using Avalonia.Media.Imaging;
 using Avalonia.Threading;
 using CommunityToolkit.Mvvm.Input;
 using DoomScroller.App.Services;
@@ -114,7 +115,7 @@ public abstract partial class ItemActionsViewModel : ViewModelBase
         return vm;
     }
 
-    private static async Task LoadAsync(Task<Avalonia.Media.Imaging.Bitmap?> load, Action<Avalonia.Media.Imaging.Bitmap> set)
+    private static async Task LoadAsync(Task<Bitmap?> load, Action<Bitmap> set)
     {
         if (await load is { } bitmap) await Dispatcher.UIThread.InvokeAsync(() => set(bitmap));
     }

@@ -7,6 +7,7 @@ using DoomScroller.App.Services;
 using DoomScroller.Core.Models;
 using DoomScroller.Core.Services;
 using DoomScroller.Core.Storage;
+using DoomScroller.Platforms.Rss;
 using DoomScroller.Platforms.YouTube;
 
 namespace DoomScroller.App.ViewModels;
@@ -17,9 +18,9 @@ public sealed partial class MainWindowViewModel : ViewModelBase
 {
     private readonly ContentStore _store;
     private readonly CurationProvider _curation;
-    private readonly Core.Services.VibeProvider _vibes;
+    private readonly VibeProvider _vibes;
     private readonly FeedPoller _videoPoller;
-    private readonly DoomScroller.Platforms.Rss.RssPoller _rssPoller;
+    private readonly RssPoller _rssPoller;
     private readonly SubscriptionImporter _importer;
     private readonly AppSettingsService _settings;
     private readonly ShortsClassifier _shorts;
@@ -106,13 +107,12 @@ public sealed partial class MainWindowViewModel : ViewModelBase
     {
         get
         {
-            string v = "v";
             // Everything after '+' is dropped, e.g. "1.4.2+3f9c1e0" becomes "v1.4.2". Without the
             // attribute, the three-part assembly version is used, then "0.1.0".
             string info = typeof(MainWindowViewModel).Assembly
                 .GetCustomAttribute<AssemblyInformationalVersionAttribute>()?.InformationalVersion.Split('+')[0]
                 ?? typeof(MainWindowViewModel).Assembly.GetName().Version?.ToString(3) ?? "0.1.0";
-            return v + info;
+            return "v" + info;
         }
     }
     public string WindowTitle
@@ -126,8 +126,8 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         }
     }
 
-    public MainWindowViewModel(ContentStore store, CurationProvider curation, Core.Services.VibeProvider vibes, FeedPoller videoPoller,
-        DoomScroller.Platforms.Rss.RssPoller rssPoller, SubscriptionImporter importer, AppSettingsService settings, ShortsClassifier shorts,
+    public MainWindowViewModel(ContentStore store, CurationProvider curation, VibeProvider vibes, FeedPoller videoPoller,
+        RssPoller rssPoller, SubscriptionImporter importer, AppSettingsService settings, ShortsClassifier shorts,
         YouTubeApiService api, SourceResolver sourceResolver, ChannelResolver channelResolver, StartupOptions options, PollLog pollLog,
         DataRetentionService retention, ThumbnailCache thumbs, FeedPageViewModel feedPage, PostsPageViewModel postsPage,
         OverviewPageViewModel overviewPage, PollLogPageViewModel pollLogPage, RelicsPageViewModel relicsPage,
@@ -385,13 +385,11 @@ public sealed partial class MainWindowViewModel : ViewModelBase
 
     private async Task SummonChannelAsync()
     {
-        string id;
         IsSummoning = true;
         SummonStatus = "resolving channel…";
         try
         {
-            var (resolvedId, title) = await _channelResolver.ResolveAsync(SummonInput);
-            id = resolvedId;
+            var (id, title) = await _channelResolver.ResolveAsync(SummonInput);
             // Group: the dropdown pick; "Ungrouped" or a pending "New group…" means no group,
             // and an already-followed channel then stays where it is.
             string? group = SelectedFollowGroup is { IsNew: false, Key: { } key } ? key : null;

@@ -8,7 +8,6 @@ using CommunityToolkit.Mvvm.Input;
 using DoomScroller.App.Services;
 using DoomScroller.Core.Models;
 using DoomScroller.Core.Storage;
-using Browser = DoomScroller.App.Services.Browser;
 
 namespace DoomScroller.App.ViewModels;
 

@@ -171,8 +171,8 @@ public sealed partial class SettingsPageViewModel : ViewModelBase
         RetentionSliders.Clear();
         // "videos" is always the first row and, when linked, acts as the forest slider. It is
         // dropped from the curated sections so it appears only once.
-        var rows = new List<(string Key, string Title)> { ("videos", "Videos") };
-        rows.AddRange(_curation.Sections.Where(s => s.Key != "videos").Select(s => (s.Key, s.Title)));
+        var rows = new List<(string Key, string Title)> { (DataRetentionService.VideosKey, "Videos") };
+        rows.AddRange(_curation.Sections.Where(s => s.Key != DataRetentionService.VideosKey).Select(s => (s.Key, s.Title)));
         foreach (var (key, title) in rows)
         {
             RetentionSliders.Add(new RetentionSliderViewModel(key, title, OnRetentionDaysChanged, OnRetentionLinkChanged)
@@ -256,7 +256,7 @@ public sealed partial class SettingsPageViewModel : ViewModelBase
         {
             // Pruning runs off the UI thread. LastPrune is stamped after it returns, so a failed
             // prune leaves the previous time in place.
-            var outcome = await System.Threading.Tasks.Task.Run(() => _retention.PruneNow(DateTimeOffset.UtcNow));
+            var outcome = await Task.Run(() => _retention.PruneNow(DateTimeOffset.UtcNow));
             _settings.Current.LastPrune = DateTimeOffset.UtcNow;
             _settings.Save();
             RefreshDbSize();
@@ -435,7 +435,7 @@ public sealed partial class SettingsPageViewModel : ViewModelBase
         IsBusy = true;
         try
         {
-            var result = await System.Threading.Tasks.Task.Run(() =>
+            var result = await Task.Run(() =>
             {
                 // The file is opened and disposed inside the worker, so the stream never outlives
                 // the import.

@@ -111,7 +111,7 @@ public static class CurationMigration
     private sealed record OldGroup(string Key, string Title, List<string> Channels);
     private sealed record OldLocal(HashSet<string> Removed, Dictionary<string, Dictionary<string, OldSourceDto>> Added);
 
-    private static YamlDotNet.Serialization.IDeserializer Deserializer()
+    private static IDeserializer Deserializer()
         => new DeserializerBuilder().WithNamingConvention(CamelCaseNamingConvention.Instance)
             .IgnoreUnmatchedProperties().Build();
 

@@ -63,9 +63,9 @@ public sealed class ContentStore : IDisposable
         // Each read gets its own connection, so readers never touch _db and never need _gate.
         var c = new SqliteConnection(_connectionString);
         c.Open();
-        using var t = c.CreateCommand();
-        t.CommandText = "PRAGMA busy_timeout=5000;";
-        t.ExecuteNonQuery();
+        using var cmd = c.CreateCommand();
+        cmd.CommandText = "PRAGMA busy_timeout=5000;";
+        cmd.ExecuteNonQuery();
         return c;
     }
 
