@@ -19,12 +19,12 @@ public sealed class AppSettings
     public bool HideShorts { get; set; }
     public bool ClassifyShorts { get; set; }
     /// <summary>
-    /// Applies to every group without an entry in RetentionOverrides.
+    /// Applies to every section without an entry in RetentionOverrides.
     /// </summary>
     public int RetentionDays { get; set; } = 90;
 
     /// <summary>
-    /// Per-group retention overrides in days, keyed by group key. A group absent
+    /// Per-section retention overrides in days, keyed by section key. A section absent
     /// here falls back to <see cref="RetentionDays"/>.
     /// </summary>
     public Dictionary<string, int> RetentionOverrides { get; set; } = new();

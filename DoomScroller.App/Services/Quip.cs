@@ -1,6 +1,6 @@
 namespace DoomScroller.App.Services;
 
-/// <summary>The Search band's matchless one-liners: human voice, and Scripture from the Hebrew.</summary>
+/// <summary>One of the skull mascot's quips, cited by chapter and verse of the Scroll of Doom.</summary>
 public sealed record Quip(string Text, int Chapter, int Verse, string ChapterName)
 {
     /// <summary>

@@ -1,11 +1,10 @@
 namespace DoomScroller.App.Services;
 
 /// <summary>
-/// What the Search overlay looks for. Plain text matches the content; the scope words BEFORE it
-/// narrow things down, Facebook-group style: `videos`, `relics` (just the two (+) flows), any
-/// section key (`make`, `flow`, ... AND `museum` - museum items live in the relic lattice), and
-/// `vibe:<key>`. Only a leading run of scope tokens counts, so a message that merely contains
-/// "make:" mid-sentence still searches as text. Text + atoms AND together in the viewer.
+/// What the Search page looks for. Plain text matches the content; the scope words BEFORE it
+/// narrow things down: `videos:`, `relics:` (remembered items only), any section key (`news:`,
+/// …), `vibe:<key>` and `source:<key>`. Only a leading run of scope tokens counts, so a message
+/// that merely contains "news:" mid-sentence still searches as text. Text and scopes AND together.
 /// </summary>
 public sealed record SearchQuery(bool Videos, bool Relics, IReadOnlyList<string> Sections,
                                  IReadOnlyList<string> VibeKeys, IReadOnlyList<string> SourceKeys, string Text)
@@ -40,8 +39,8 @@ public sealed record SearchQuery(bool Videos, bool Relics, IReadOnlyList<string>
                 else if (key == "relics") relics = true;
                 else if (isSectionKey(key)) sections.Add(key);
                 else break; // not a scope -> the text starts here
-                // `section:query` keeps BOTH: the scope AND the query ("mustard chicken make:" is impossible
-                // to type without this - at the colon every suggestion list would go dead and the band close).
+                // `section:query` keeps BOTH: the scope AND the query, so the first word may follow
+                // the colon without a space.
                 if (val.Length > 0) { rest = toks[i][(colon + 1)..]; i++; break; }
             }
         }

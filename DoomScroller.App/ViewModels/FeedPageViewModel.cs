@@ -29,7 +29,7 @@ public sealed partial class FeedPageViewModel : ViewModelBase
     /// <summary>Fired after watched state changes, so sidebar counts can refresh.</summary>
     public event Action WatchedChanged;
 
-    /// <summary>Fired after a channel is unfollowed, so its group can be dropped.</summary>
+    /// <summary>Fired after a channel is unfollowed, so a summon status line about it can be cleared.</summary>
     public event Action ChannelUnfollowed;
 
     public ObservableCollection<VideoItemViewModel> Videos { get; } = [];

@@ -5,7 +5,7 @@ using DoomScroller.Core.Models;
 namespace DoomScroller.App.ViewModels;
 
 /// <summary>
-/// One line of the settings' Graveyard audit listing — a source flagged as dead or dormant,
+/// One line of the settings' Graveyard audit listing — a channel flagged as dead or dormant,
 /// with the date of its last upload when one is known.
 /// </summary>
 public sealed class GraveyardEntryViewModel
@@ -15,7 +15,7 @@ public sealed class GraveyardEntryViewModel
         Title = title;
         IsDead = dead;
         LastUpload = lastUpload;
-        // Anything not dead is labelled dormant; the listing only holds flagged sources.
+        // Anything not dead is labelled dormant; the listing only holds flagged channels.
         StateText = dead ? "DEAD" : "DORMANT";
         // Converted to local time before formatting, so the date shown matches the user's calendar
         // day rather than the stored offset.
@@ -26,7 +26,7 @@ public sealed class GraveyardEntryViewModel
 
     public string Title { get; }
 
-    /// <summary>A dead source is shown in the danger colour.</summary>
+    /// <summary>A dead channel is shown in the danger colour.</summary>
     public bool IsDead { get; }
 
     public DateTimeOffset? LastUpload { get; }
@@ -36,7 +36,7 @@ public sealed class GraveyardEntryViewModel
 
     public string LastUploadText { get; }
 
-    /// <summary>The danger token for a dead source, the highlight token otherwise; grey when the resource is missing.</summary>
+    /// <summary>The danger token for a dead channel, the highlight token otherwise; grey when the resource is missing.</summary>
     public IBrush StateBrush =>
         (Application.Current?.TryGetResource(IsDead ? "DoomDangerBrush" : "DoomHighlightBrush",
             Application.Current.ActualThemeVariant, out var resource) ?? false)

@@ -790,7 +790,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
     }
 
     // Best-effort downloads of post artwork into the on-disk cache, newest
-    // first, so the adopted surfaces load from disk next session.
+    // first, so the post images load from disk next session.
     private async Task PrefetchPostImagesAsync()
     {
         try
@@ -841,7 +841,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
             if (pollVideos)
             {
                 // Streamed during the poll: the counters climb live from the
-                // status line and the adopters re-read the database on a
+                // status line and the open pages re-read the database on a
                 // throttle, so far-down channels' uploads surface while the
                 // sweep is still on its way to them.
                 var lastMidPollRefresh = DateTimeOffset.MinValue;

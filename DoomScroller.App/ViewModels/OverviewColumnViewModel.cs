@@ -6,10 +6,10 @@ using CommunityToolkit.Mvvm.Input;
 namespace DoomScroller.App.ViewModels;
 
 /// <summary>
-/// A single per-channel column in the platform Overview's AllPosts grid. Holds
-/// the freshest items for one channel and knows how to fetch the next page in
-/// place - so each column grows independently (the Overview has no shared feed
-/// to append to, unlike the subscription lists).
+/// A single per-section column of the Overview. Holds the freshest items for
+/// one followed section and knows how to fetch the next page in place - so each
+/// column grows independently (the Overview has no shared feed to append to,
+/// unlike the video and post lists).
 /// </summary>
 public sealed partial class OverviewColumnViewModel : ViewModelBase
 {
@@ -33,13 +33,13 @@ public sealed partial class OverviewColumnViewModel : ViewModelBase
 
     public string Title { get; }
 
-    /// The channel's icon path (row glyph beside the title).
+    /// The section's icon path (row glyph beside the title).
     public Geometry? Icon { get; }
 
     public ObservableCollection<object> Items { get; }
 
     /// Next page to request when this column is extended. Page 1 = the
-    /// freshest pull, which also seeds the dedupe floor.
+    /// freshest pull.
     internal int NextPage;
 
     /// <summary>

@@ -4,8 +4,8 @@ using DoomScroller.Core.Models;
 
 namespace DoomScroller.App.ViewModels;
 
-/// One row in the Status tab's fetch log. Created once per <see cref="PollEvent"/>
-/// the fetcher raises, materialised on the UI thread.
+/// One row of the poll log page. Created once per <see cref="PollEvent"/>
+/// the pollers log, on the UI thread.
 public sealed class PollLogEntryViewModel : ViewModelBase
 {
     public PollLogEntryViewModel(PollEvent e)
@@ -25,11 +25,11 @@ public sealed class PollLogEntryViewModel : ViewModelBase
     public string Detail { get; }
     public PollEventKind Kind { get; }
 
-    /// True for the two kinds worth noticing - an error or a cache-only fall -
+    /// True for the two kinds worth noticing - an error or a fallback -
     /// which gets a highlighted background in the log row.
     public bool IsProblem => Kind is PollEventKind.Error or PollEventKind.Fallback;
 
-    /// A dot on the fetch-log row coloured by what happened.
+    /// A dot on the poll-log row coloured by what happened.
     public IBrush KindBrush
     {
         get

@@ -4,7 +4,7 @@ using Avalonia.Threading;
 
 namespace DoomScroller.App.Views;
 
-/// <summary>Seek — a real search box that focuses itself on arrival.</summary>
+/// <summary>The Search page; its query box focuses itself on arrival.</summary>
 public partial class SearchPageView : UserControl
 {
     public SearchPageView()
